@@ -33,6 +33,10 @@ namespace Import_Accounts
 
             string loggingEnabled = System.Configuration.ConfigurationManager.AppSettings["LoggingEnabled"];
             bool enableLogging = string.Equals(loggingEnabled, "true", StringComparison.OrdinalIgnoreCase);
+            if (!enableLogging)
+            {
+                log.Logger.Repository.Threshold = log4net.Core.Level.Off;
+            }
 
             try
             {
@@ -199,7 +203,7 @@ namespace Import_Accounts
                         deleteCmd.ExecuteNonQuery();
                     }
 
-                    for (int rowIndex = treatFirstRowAsHeader ? 1 : 0; rowIndex < dt.Rows.Count; rowIndex++)
+                    for (int rowIndex = 0; rowIndex < dt.Rows.Count; rowIndex++)
                     {
                         DataRow row = dt.Rows[rowIndex];
 
