@@ -221,7 +221,7 @@ namespace Import_Accounts
                         using (SqlCommand insertCmd = new SqlCommand(insertQuery, conn))
                         {
                             insertCmd.Parameters.AddWithValue("@AccountId", newAccountId);
-                            insertCmd.Parameters.AddWithValue("@AccountCode", accountCode);
+                            insertCmd.Parameters.AddWithValue("@AccountCode", (object)accountCode ?? DBNull.Value);
                             // A missing or empty cell is sent as NULL, not as an empty string.
                             insertCmd.Parameters.AddWithValue("@Description", (object)description ?? DBNull.Value);
                             insertCmd.Parameters.AddWithValue("@Detail", (object)detail ?? DBNull.Value);

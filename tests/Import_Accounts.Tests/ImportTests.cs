@@ -57,7 +57,7 @@ namespace Import_Accounts.Tests
             }
 
             var rows = new List<string>();
-            using (SqliteCommand select = new SqliteCommand("SELECT AccountCode || '|' || IFNULL(Description, 'NULL') || '|' || IFNULL(Detail, 'NULL') || '|' || IFNULL(PortalId, 'NULL') FROM Accounts ORDER BY AccountCode", db))
+            using (SqliteCommand select = new SqliteCommand("SELECT IFNULL(AccountCode, 'NULL') || '|' || IFNULL(Description, 'NULL') || '|' || IFNULL(Detail, 'NULL') || '|' || IFNULL(PortalId, 'NULL') FROM Accounts ORDER BY AccountCode", db))
             using (SqliteDataReader reader = select.ExecuteReader())
             {
                 while (reader.Read()) rows.Add(reader.GetString(0));
@@ -75,6 +75,15 @@ namespace Import_Accounts.Tests
             var (rows, _) = Run();
 
             Assert.Equal(new[] { "4000|Sales|Retail|NULL", "4100A|Returns|NULL|NULL", "4200|Other|Misc|NULL", Before[0], Before[1] }, rows);
+        }
+
+        [Fact]
+        public void Import_EmptyAccountCodeCell_IsStoredAsNullWithTheOtherRows()
+        {
+            var (rows, log) = Run(("AccountCodeColumn", "3"));
+
+            Assert.Equal(new[] { "NULL|Returns|NULL|NULL", "Misc|Other|Misc|NULL", "Retail|Sales|Retail|NULL", Before[0], Before[1] }, rows);
+            Assert.Contains("Import complete: 3 rows processed.", log);
         }
 
         [Fact]
