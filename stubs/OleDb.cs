@@ -1,7 +1,7 @@
 // Stand-in for the Microsoft ACE OLE DB provider (System.Data.OleDb), which runs on Windows only.
 // It holds only the members Import_Accounts calls and hands the reading of the workbook to
-// ExcelDataReader: Data Source names the workbook, HDR=YES in Extended Properties makes the
-// sheet's first row the column names, and "SELECT * FROM [Name$]" reads the sheet Name.
+// ExcelDataReader: Data Source names the workbook, HDR=YES in Extended Properties keeps the
+// sheet's first row (its headings) out of the table, and "SELECT * FROM [Name$]" reads the sheet Name.
 using System.Data.Common;
 using System.IO;
 using System.Text;
@@ -74,16 +74,9 @@ namespace System.Data.OleDb
             {
                 dataTable.Columns.Add("F" + (i + 1), typeof(object));
             }
-            if (command.Connection.FirstRowIsHeader && reader.Read())
+            if (command.Connection.FirstRowIsHeader)
             {
-                for (int i = 0; i < reader.FieldCount; i++)
-                {
-                    string name = Convert.ToString(reader.GetValue(i));
-                    if (!string.IsNullOrEmpty(name) && !dataTable.Columns.Contains(name))
-                    {
-                        dataTable.Columns[i].ColumnName = name;
-                    }
-                }
+                reader.Read();
             }
 
             while (reader.Read())
