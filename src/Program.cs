@@ -31,7 +31,7 @@ namespace Import_Accounts
             XmlConfigurator.Configure();
             log = LogManager.GetLogger(typeof(Program));
 
-            string loggingEnabled = System.Configuration.ConfigurationManager.AppSettings["LoggingEnabled"];
+            string loggingEnabled = ConfigurationManager.AppSettings["LoggingEnabled"];
             bool enableLogging = string.Equals(loggingEnabled, "true", StringComparison.OrdinalIgnoreCase);
             if (!enableLogging)
             {
