@@ -256,8 +256,8 @@ namespace Import_Accounts
             int colIndex = columnIndex - 1;
             if (colIndex < 0 || colIndex >= row.Table.Columns.Count) return null;
             object value = row[colIndex];
-            // DBNull cells become null, and other values are converted to text and trimmed, so "
-            // 4000 " is stored as "4000".
+            // DBNull cells become null, and other values are converted to text and trimmed,
+            // so " 4000 " is stored as "4000".
             if (value == DBNull.Value || value == null) return null;
             return value.ToString().Trim();
         }
